@@ -12,11 +12,11 @@ public partial class BildirimPage : ContentPage
 {
     private sealed record KimlikBilgileri(string? AdSoyad, DateTime? DogumTarihi, string? TckNo);
 
-    private async void Picker_OnFocused(object sender, FocusEventArgs e)
+    private async Task ShowThemedPickerPopupAsync(Picker picker)
     {
         if (_pickerHandling)
             return;
-        if (sender is not Picker picker || !picker.IsEnabled)
+        if (!picker.IsEnabled)
             return;
 
         _pickerHandling = true;
@@ -61,74 +61,6 @@ public partial class BildirimPage : ContentPage
         finally
         {
             _pickerHandling = false;
-        }
-    }
-
-    private async Task ShowNewSelectedIkinciKisiModalCoreAsync(Uretici? initial, string? initialSource)
-    {
-        var tcs = new TaskCompletionSource<Uretici?>();
-        var prefill = initial == null
-            ? null
-            : new[] { initial.TcKimlikVergiNo, initial.AdSoyad, initial.GSMNumarasi, initial.EPosta }
-                .Where(x => !string.IsNullOrWhiteSpace(x))
-                .Select(x => (x ?? "").Trim());
-        var page = new UreticiKayitPage(initialSource: initialSource, prefill: prefill is null ? null : string.Join(Environment.NewLine, prefill));
-        page.Disappearing += (_, __) =>
-        {
-            if (page.WasSaved && page.CreatedUretici is not null)
-            {
-                UretmenKayitBasla();
-                try
-                {
-                    tcs.TrySetResult(page.CreatedUretici);
-                    return;
-                }
-                catch { }
-            }
-
-            tcs.TrySetResult(null);
-        };
-
-        try
-        {
-            await DispatcherUi.Ui(async () =>
-            {
-                var nav = Shell.Current?.Navigation ?? Application.Current?.Windows.FirstOrDefault()?.Page?.Navigation;
-                if (nav is null)
-                {
-                    tcs.TrySetResult(null);
-                    return;
-                }
-
-                await nav.PushModalAsync(page, false);
-            });
-        }
-        catch { }
-        var created = await tcs.Task;
-        if (created is null)
-            return;
-
-        try
-        {
-            var merkez = GetCurrentMerkezForUretim();
-            if (merkez.HasValue)
-                await SetUreticiForMerkezAsync("ikinci_kisi", merkez.Value, created.Id);
-        }
-        catch { }
-
-        try
-        {
-            MainThread.BeginInvokeOnMainThread(() =>
-            {
-                IkinciKisiTcEntry.Text = created.TcKimlikVergiNo;
-                IkinciKisiAdSoyadEntry.Text = created.AdSoyad;
-                IkinciKisiTelEntry.Text = created.GSMNumarasi ?? string.Empty;
-                IkinciKisiEpostaEntry.Text = created.EPosta ?? string.Empty;
-            });
-            selectedIkinciKisiUreticiId = created.Id;
-        }
-        catch
-        {
         }
     }
 }

@@ -28,7 +28,7 @@ public class ApiService
     {
         _httpClient = new HttpClient
         {
-            BaseAddress = new Uri(BaseUrl),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("SYDEVEX_API_URL") ?? BaseUrl),
             Timeout = TimeSpan.FromSeconds(30)
         };
     }

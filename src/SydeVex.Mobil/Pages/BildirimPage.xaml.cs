@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using SydeVex.Mobil.Ui;
 using SydeVex.Mobil.Data;
 using SydeVex.Mobil.Services;
 using SydeVex.Mobil.Helpers;

@@ -154,7 +154,7 @@ public class SyncService
         int? serverBildirimId,
         long? kunyeNo,
         string? syncStatus,
-        string? hataMesaji)
+        string? hataMesaji = null)
     {
         using var db = await _dbFactory.CreateDbContextAsync();
 

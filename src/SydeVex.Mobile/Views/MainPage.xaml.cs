@@ -1,17 +1,20 @@
 using Microsoft.EntityFrameworkCore;
+using SydeVex.Mobil.Data;
+using SydeVex.Mobil.Helpers;
+using SydeVex.Mobil.Pages;
+using SydeVex.Mobil.Services;
 
 namespace SydeVex.Mobil;
 
 public partial class MainPage : ContentPage
 {
-    private class RecentNotificationItem
-    {
-        public int Id { get; set; }
-        public int UniqueId { get; set; }
-        public DateTime DateTime { get; set; }
-        public string Kanal { get; set; } = string.Empty;
-        public string PlakaPreview { get; set; } = string.Empty;
-    }
+    // Oturum başına bir kez: otomatik sync, bekleyen gönderimler ve geçmiş yenileme (çıkışta sıfırlanır).
+    private static bool _startupSyncDone;
+
+    private readonly ApiService _apiService;
+    private readonly SyncService _syncService;
+    private readonly DialogService _dialogService;
+    private readonly IDbContextFactory<MobilDbContext> _dbFactory;
 
     private HorizontalStackLayout FirmaHeader;
     private Image HeaderFirmaLogo;
@@ -36,7 +39,13 @@ public partial class MainPage : ContentPage
     public MainPage()
     {
         InitializeComponent();
+        _apiService = ServiceHelper.GetRequiredService<ApiService>();
+        _syncService = ServiceHelper.GetRequiredService<SyncService>();
+        _dialogService = ServiceHelper.GetRequiredService<DialogService>();
+        _dbFactory = ServiceHelper.GetRequiredService<IDbContextFactory<MobilDbContext>>();
     }
+
+    public static void ResetStartupSync() => _startupSyncDone = false;
 
     private void InitializeComponent()
     {
@@ -413,7 +422,8 @@ public partial class MainPage : ContentPage
     {
         base.OnAppearing();
 
-        var firmaAdi = SydeVex.Mobil.Services.FirmaProfilService.GetAktifFirmaAdi();
+        var firma = await _apiService.GetCachedFirmaWelcomeAsync();
+        var firmaAdi = firma.Success ? firma.Unvan : null;
         if (!string.IsNullOrWhiteSpace(firmaAdi))
         {
             try { WelcomeLabel.Text = $"Hoş geldiniz, {firmaAdi}"; } catch { }
@@ -427,7 +437,7 @@ public partial class MainPage : ContentPage
             {
                 FirmaHeader.IsVisible = true;
                 // Varsayılan logo (app icon)
-                HeaderFirmaLogo.Source = "app_icon.png";
+                HeaderFirmaLogo.Source = firma.LogoFilePath ?? "app_icon.png";
             }
         }
         catch { }
@@ -436,166 +446,104 @@ public partial class MainPage : ContentPage
         try
         {
             if (WelcomeFirmaLogo != null)
-                WelcomeFirmaLogo.Source = "app_icon.png";
+                WelcomeFirmaLogo.Source = firma.LogoFilePath ?? "app_icon.png";
         }
         catch { }
 
-        // Lisans süresi bitmişse banner göster
         try
         {
-            var lisansBitis = SydeVex.Mobil.Services.FirmaProfilService.GetAktifLisansBitisTarihi();
-            var artik = DateTime.Now;
-            
-            await Task.Delay(500);
+            var isOnline = Connectivity.Current.NetworkAccess == NetworkAccess.Internet
+                           && await _apiService.HasValidOnlineSessionAsync();
 
-            if (lisansBitis.HasValue)
+            if (isOnline && !_startupSyncDone)
             {
-                // Lisansın gerçek bitiş saatini kullan (eşikleme yapmadan)
-                // Eğer saat 00:00 ise o günün sonuna (23:59:59) kaydır
-                var bitisTarihi = lisansBitis.Value;
-                if (bitisTarihi.TimeOfDay == TimeSpan.Zero)
-                {
-                    bitisTarihi = bitisTarihi.Date.AddDays(1).AddSeconds(-1);
-                }
+                _startupSyncDone = true;
 
-                if (bitisTarihi < artik)
+                if (await _apiService.IsAutoSyncPendingAsync())
+                    await RunAutoSyncAsync();
+
+                var firmaId = await _apiService.GetFirmaIdAsync();
+                if (firmaId.HasValue)
+                {
+                    await _syncService.TrySendPendingBildirimlerAsync(firmaId.Value);
+                    await _syncService.RefreshBildirimGecmisiAsync(firmaId.Value);
+                }
+            }
+
+            // Lisans süresi bitmişse banner göster
+            if (isOnline)
+            {
+                var lisans = await _apiService.GetLicenseStatusAsync();
+                if (lisans.Success && !lisans.HasActiveLicense)
                 {
                     LicenseExpiredBanner.IsVisible = true;
                     LicenseExpiredLabel.Text = "Lisans Bitti! Lütfen destek ekipleri ile iletişime geçip lisansınızı aktif hale getiriniz.";
-                    
-                    // Sadece gerçekten lisansı bitmiş durumdaysa işlemleri engelle ve çık
-                    await Task.Delay(500);
-                    await Navigation.PushModalAsync(new LicenseExpiredPage());
-                    return; // İşlemlere burada devam etme
                 }
             }
 
-            // Yeni DB randevu kota bildirimi (lisanstan bağımsız)
-            await CheckDbRandevuModuleNotifyAsync();
-
-            // Her açılışta: OCR + Debug beklemeden listeyi dene (DB'den son kayıtlar)
+            // Her açılışta: DB'den son kayıtlar
             await LoadRecentNotificationsAsync();
-
-            // 1-2 sn sonra arka planda OCR & tarama yap, sonra listeyi yenile
-            // (Eğitim modunda OCR yapılmıyor — Welcome dialog gösterilecek)
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    var firmaKodu = SydeVex.Mobil.Services.FirmaProfilService.GetAktifFirmaKodu();
-                    var dm = new SydeVex.Mobil.Services.DatabaseMigrationService();
-                    await dm.SwitchToTenantAsync(firmaKodu);
-                    var db = dm.GetCurrentDbContext();
-
-                    var tarihSetting = await db.AppSettings.AsNoTracking().FirstOrDefaultAsync(s => s.Key == "OtomatikModBaslangicTarihi");
-                    bool isTrainingMode = tarihSetting == null || string.IsNullOrWhiteSpace(tarihSetting.Value);
-
-                    if (!isTrainingMode)
-                    {
-                        await Task.Delay(1600);
-                        var ocrService = new SydeVex.Mobil.Services.NotificationOcrService();
-                        await ocrService.ProcessPendingNotificationsAsync();
-
-                        await Task.Delay(200);
-                        var monitor = new SydeVex.Mobil.Services.EuasBackgroundMonitor();
-                        await monitor.TaraVeIslaAsync(App.CurrentUsername, App.CurrentUserNameSurname);
-                        await RefreshNotificationPreviewsAfterScanAsync();
-                    }
-                }
-                catch { }
-            });
-
-            await Task.Delay(900);
-
-
-            // Loading overlay (RandevuPage ile aynı görünüm)
-            BlockingOverlay.IsVisible = true;
-            BlockingOverlay.Opacity = 1.0;
-            OverlayStatusLabel.Text = "Otomatik mod başlatılıyor...";
-
-            await Task.Delay(600);
-
-
-            // OcrLanguages.xml deploy (eski mekanizmayla aynı: FileSystem AppDataDirectory)
-            try
-            {
-                var assetPath = Path.Combine(FileSystem.AppDataDirectory, "OcrLanguages.xml");
-                if (!File.Exists(assetPath))
-                    await DeployOcrLanguagesAsset();
-            }
-            catch { }
-
-            // Otomatik bildirim merkezi servisini başlat (modüllerin yüklenmesini tetikler)
-            SmsListenerService.App.StartSmsService();
-            
-            // Reactive UI bağlantısı
-            SydeVex.Mobil.Services.BildirimGuncellemeServisi.GuncellemeTamamlandi += async (eklenenler, buAkis) => {
-                await LoadRecentNotificationsAsync();
-            };
-            
-            await Task.Delay(600);
-            BlockingOverlay.IsVisible = false;
-            BlockingOverlay.Opacity = 0.0;
-
-            await CheckEasyLoginInfoScreenAsync();
+            await LoadLastSyncAsync();
         }
         catch { }
     }
 
-    private async Task CheckEasyLoginInfoScreenAsync()
+    private async Task RunAutoSyncAsync()
     {
-        if (Preferences.Default.Get("EasyLoginMvp_Launch", false))
-            return;
+        // Loading overlay
+        BlockingOverlay.IsVisible = true;
+        BlockingOverlay.Opacity = 1.0;
+        OverlayStatusLabel.Text = "Otomatik mod başlatılıyor...";
 
-        Preferences.Default.Set("EasyLoginMvp_Launch", true);
-        await Task.Delay(220);
-        await Navigation.PushModalAsync(new Pages.EasyLoginInfoPage());
-    }
-
-    private async Task CheckDbRandevuModuleNotifyAsync()
-    {
-        try
+        SyncResult? hata = null;
+        var stage = await _apiService.GetAutoSyncStageAsync();
+        if (stage == "full")
         {
-            var firmaKodu = SydeVex.Mobil.Services.FirmaProfilService.GetAktifFirmaKodu();
-            if (string.IsNullOrEmpty(firmaKodu)) return;
-
-            var db = new AppDatabase();
-            var today = DateTime.Now.Date;
-            var logs = await db.RandevuLogKayitlars
-                .Where(r => r.FirmaKodu == firmaKodu && r.KayitTarihi >= today && r.KayitTarihi < today.AddDays(1))
-                .ToListAsync();
-
-            if (!logs.Any()) return;
-
-            var toplamBasarili = logs.Count;
-            var toplamHata = logs.Sum(x => x.HataliKayitSayisi);
-            var hataliRandevular = logs.Where(l => l.HataliKayitSayisi > 0 && !string.IsNullOrWhiteSpace(l.HataliRandevuDetaylariJson)).ToList();
-
-            var body = $"Bugün: {toplamBasarili} başarılı, {toplamHata} hatalı kayıt";
-            if (toplamHata > 0 && hataliRandevular.Any())
+            OverlayStatusLabel.Text = "Referans veriler indiriliyor...";
+            var full = await _syncService.FullSyncAsync();
+            if (full.Success)
             {
-                body += "\n\nHatalı randevular:";
-                foreach (var hr in hataliRandevular.Take(5)) // İlk 5 hatayı göster
-                {
-                    body += $"\n{hr.Saat} - {hr.Plaka} - {hr.SonucMesaji}";
-                }
-                if (hataliRandevular.Count > 5)
-                    body += $"\n(+{hataliRandevular.Count - 5} daha)";
+                stage = "firma";
+                await _apiService.SetAutoSyncStageAsync(stage);
             }
-
-            await NotificationService.NotifyAsync("📊 DB Randevu Modülü", body);
+            else hata = full;
         }
-        catch { }
+
+        if (stage == "firma")
+        {
+            OverlayStatusLabel.Text = "Firma verileri indiriliyor...";
+            var firmaSync = await _syncService.FirmaSyncAsync();
+            if (firmaSync.Success) _apiService.MarkAutoSyncDone();
+            else hata = firmaSync;
+        }
+
+        BlockingOverlay.IsVisible = false;
+        BlockingOverlay.Opacity = 0.0;
+
+        if (hata != null)
+        {
+            await _dialogService.ShowAsync("Hata", hata.Message, "Tamam", DialogKind.Error);
+            return;
+        }
+
+        var firma = await _apiService.GetFirmaWelcomeAsync();
+        if (!firma.Success)
+            firma = await _apiService.GetCachedFirmaWelcomeAsync();
+        WelcomeFirmaName.Text = firma.Unvan ?? string.Empty;
+        if (!string.IsNullOrWhiteSpace(firma.LogoFilePath))
+        {
+            WelcomeFirmaLogo.Source = firma.LogoFilePath;
+            HeaderFirmaLogo.Source = firma.LogoFilePath;
+        }
+        WelcomeOverlay.IsVisible = true;
     }
 
     private async Task LoadRecentNotificationsAsync()
     {
         try
         {
-            var firmaKodu = SydeVex.Mobil.Services.FirmaProfilService.GetAktifFirmaKodu();
-            if (string.IsNullOrEmpty(firmaKodu)) return;
-
-            var db = new AppDatabase();
+            var firmaId = await _apiService.GetFirmaIdAsync();
+            if (firmaId == null) return;
 
             await Dispatcher.DispatchAsync(() =>
             {
@@ -604,46 +552,13 @@ public partial class MainPage : ContentPage
                 BildirimPreviewEmpty.IsVisible = false;
             });
 
-            await Task.Delay(50);
+            var recentItems = (await _syncService.GetBildirimGecmisiCachedAsync(firmaId.Value, 5)).Items;
 
-            // Son bildirimleri auto EUAS tarama ile DB'ye bas
-            try { await SydeVex.Mobil.Services.AutoRandevuMonitorService.SyncLastPreviewNotificationsAsync(); } catch { }
-            try { await new SydeVex.Mobil.Services.EuasBackgroundMonitor().TaraVeIslaAsync(App.CurrentUsername, App.CurrentUserNameSurname); } catch { }
-
-            var recentFromRandevu = await db.RandevuKayitlar
-                .Where(r => r.FirmaKodu == firmaKodu && r.DurumKodu <= 300)
-                .OrderByDescending(r => r.KayitTarihi)
-                .Take(5)
-                .Select(r => new RecentNotificationItem
-                {
-                    Id = (int)r.Id,
-                    UniqueId = r.UniqueRandevuId,
-                    DateTime = r.KayitTarihi,
-                    Kanal = string.IsNullOrWhiteSpace(r.HataliKayitKaynagi) ? "auto" : r.HataliKayitKaynagi,
-                    PlakaPreview = r.Plaka
-                })
-                .ToListAsync();
-
-            var recentFromNot = await db.RandevuBildirimleri
-                .Where(r => r.FirmaKodu == firmaKodu)
-                .OrderByDescending(r => r.ReceivedAt)
-                .Take(5)
-                .ToListAsync();
-
-            var recentItems = recentFromRandevu
-                .Concat(recentFromNot.Select(r => new RecentNotificationItem
-                {
-                    Id = (int)r.Id,
-                    UniqueId = 0,
-                    DateTime = r.ReceivedAt,
-                    Kanal = r.UygulamaOzel ?? r.Kanal ?? "manuel",
-                    PlakaPreview = r.Plaka
-                }))
-                .OrderByDescending(x => x.DateTime)
-                .Take(5)
-                .ToList();
-
-            _visibleNotificationItems = recentItems;
+            await using var db = await _dbFactory.CreateDbContextAsync();
+            var urunIds = recentItems.Select(x => x.MalinKodNo).Distinct().ToList();
+            var urunMap = await db.Urunler.AsNoTracking()
+                .Where(x => urunIds.Contains(x.Id))
+                .ToDictionaryAsync(x => x.Id, x => x.UrunAdi);
 
             await Dispatcher.DispatchAsync(() =>
             {
@@ -656,34 +571,8 @@ public partial class MainPage : ContentPage
 
                     foreach (var item in recentItems.Take(5))
                     {
-                        var prefix = !string.IsNullOrWhiteSpace(item.PlakaPreview)
-                            ? (item.PlakaPreview.Length > 8 ? item.PlakaPreview[..8] + "..." : item.PlakaPreview)
-                            : "-";
-
-                        var phoneFromDb = db.RandevuBildirimleri
-                            .Where(r => r.Id == item.Id)
-                            .Select(r => r.Telefon)
-                            .FirstOrDefault();
-                        var phoneNormalized = NormalizePhone(phoneFromDb);
-                        var displayText = string.IsNullOrWhiteSpace(phoneNormalized)
-                            ? $"{item.DateTime.ToString("HH:mm")}  {prefix}"
-                            : phoneNormalized;
-
-                        var primalStack = new HorizontalStackLayout { Spacing = 6 };
-
-                        var label = new Label
-                        {
-                            Text = displayText,
-                            FontSize = 12,
-                            TextColor = Colors.Red,
-                            VerticalOptions = LayoutOptions.Center
-                        };
-                        var tapGesture = new TapGestureRecognizer { CommandParameter = item.Id };
-                        tapGesture.Tapped += OnBildirimGecmisiClicked;
-                        label.GestureRecognizers.Add(tapGesture);
-
-                        primalStack.Children.Add(label);
-                        BildirimPreviewList.Children.Add(primalStack);
+                        var urunAdi = urunMap.TryGetValue(item.MalinKodNo, out var adi) ? adi : "-";
+                        BildirimPreviewList.Children.Add(CreateBildirimPreviewCard(item, urunAdi));
                     }
                 }
                 else
@@ -697,122 +586,11 @@ public partial class MainPage : ContentPage
         catch { }
     }
 
-    private async Task RefreshNotificationPreviewsAfterScanAsync()
+    private async Task LoadLastSyncAsync()
     {
-        try
-        {
-            var firmaKodu = SydeVex.Mobil.Services.FirmaProfilService.GetAktifFirmaKodu();
-            if (string.IsNullOrEmpty(firmaKodu)) return;
-
-            var db = new AppDatabase();
-
-            await Dispatcher.DispatchAsync(() =>
-            {
-                BildirimPreviewLoading.IsVisible = true;
-                BildirimPreviewList.IsVisible = false;
-                BildirimPreviewEmpty.IsVisible = false;
-            });
-            await Task.Delay(50);
-
-            var recentRandevu = await db.RandevuKayitlar
-                .Where(r => r.FirmaKodu == firmaKodu && r.DurumKodu <= 300)
-                .OrderByDescending(r => r.KayitTarihi)
-                .Take(5)
-                .Select(r => new RecentNotificationItem
-                {
-                    Id = (int)r.Id,
-                    UniqueId = r.UniqueRandevuId,
-                    DateTime = r.KayitTarihi,
-                    Kanal = string.IsNullOrWhiteSpace(r.HataliKayitKaynagi) ? "auto" : r.HataliKayitKaynagi,
-                    PlakaPreview = r.Plaka
-                })
-                .ToListAsync();
-
-            var recentNot = await db.RandevuBildirimleri
-                .Where(r => r.FirmaKodu == firmaKodu)
-                .OrderByDescending(r => r.ReceivedAt)
-                .Take(5)
-                .ToListAsync();
-
-            var recentItems = recentRandevu
-                .Concat(recentNot.Select(r => new RecentNotificationItem
-                {
-                    Id = (int)r.Id,
-                    UniqueId = 0,
-                    DateTime = r.ReceivedAt,
-                    Kanal = r.UygulamaOzel ?? r.Kanal ?? "manuel",
-                    PlakaPreview = r.Plaka
-                }))
-                .OrderByDescending(x => x.DateTime)
-                .Take(5)
-                .ToList();
-
-            await Dispatcher.DispatchAsync(() =>
-            {
-                BildirimPreviewLoading.IsVisible = false;
-
-                if (recentItems.Any())
-                {
-                    BildirimPreviewEmpty.IsVisible = false;
-                    BildirimPreviewList.IsVisible = true;
-                    BildirimPreviewList.Children.Clear();
-
-                    foreach (var item in recentItems.Take(5))
-                    {
-                        var prefix = !string.IsNullOrWhiteSpace(item.PlakaPreview)
-                            ? (item.PlakaPreview.Length > 8 ? item.PlakaPreview[..8] + "..." : item.PlakaPreview)
-                            : "-";
-
-                        var phoneFromDb = db.RandevuBildirimleri
-                            .Where(r => r.Id == item.Id)
-                            .Select(r => r.Telefon)
-                            .FirstOrDefault();
-                        var phoneNormalized = NormalizePhone(phoneFromDb);
-                        var displayText = string.IsNullOrWhiteSpace(phoneNormalized)
-                            ? $"{item.DateTime.ToString("HH:mm")}  {prefix}"
-                            : phoneNormalized;
-
-                        var primalStack = new HorizontalStackLayout { Spacing = 6 };
-                        var label = new Label
-                        {
-                            Text = displayText,
-                            FontSize = 12,
-                            TextColor = Colors.Red,
-                            VerticalOptions = LayoutOptions.Center
-                        };
-                        var tapGesture = new TapGestureRecognizer { CommandParameter = item.Id };
-                        tapGesture.Tapped += OnBildirimGecmisiClicked;
-                        label.GestureRecognizers.Add(tapGesture);
-
-                        primalStack.Children.Add(label);
-                        BildirimPreviewList.Children.Add(primalStack);
-                    }
-                }
-                else
-                {
-                    BildirimPreviewEmpty.IsVisible = true;
-                    BildirimPreviewList.IsVisible = false;
-                }
-            });
-        }
-        catch { }
-    }
-
-    private async Task DeployOcrLanguagesAsset()
-    {
-        try
-        {
-            using var stream = await FileSystem.OpenAppPackageFileAsync("OcrLanguages.xml");
-            using var reader = new StreamReader(stream);
-            var content = await reader.ReadToEndAsync();
-            var fullPath = Path.Combine(FileSystem.AppDataDirectory, "OcrLanguages.xml");
-            await File.WriteAllTextAsync(fullPath, content);
-            System.Diagnostics.Debug.WriteLine($"OcrLanguages.xml deploy edildi: {fullPath}");
-        }
-        catch (Exception ex)
-        {
-            System.Diagnostics.Debug.WriteLine($"OcrLanguages.xml deploy hatasi: {ex.Message}");
-        }
+        await using var db = await _dbFactory.CreateDbContextAsync();
+        var son = await db.SyncMetalar.AsNoTracking().OrderByDescending(x => x.LastSyncDate).FirstOrDefaultAsync();
+        LastSyncLabel.Text = son == null ? "-" : son.LastSyncDate.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
     }
 
     private async void OnWelcomeCloseClicked(object sender, EventArgs e)
@@ -824,27 +602,6 @@ public partial class MainPage : ContentPage
 
             if (BlockingOverlay is not null)
                 BlockingOverlay.IsVisible = false;
-
-            // OCR ve arka plan taramasını başlat (welcome kapandıktan sonra)
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    var firmaKodu = SydeVex.Mobil.Services.FirmaProfilService.GetAktifFirmaKodu();
-                    var dm = new SydeVex.Mobil.Services.DatabaseMigrationService();
-                    await dm.SwitchToTenantAsync(firmaKodu);
-
-                    var ocrService = new SydeVex.Mobil.Services.NotificationOcrService();
-                    await ocrService.ProcessPendingNotificationsAsync();
-
-                    await Task.Delay(200);
-                    var monitor = new SydeVex.Mobil.Services.EuasBackgroundMonitor();
-                    await monitor.TaraVeIslaAsync();
-
-                    await RefreshNotificationPreviewsAfterScanAsync();
-                }
-                catch { }
-            });
         }
         catch { }
     }
@@ -853,7 +610,7 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            await Shell.Current.GoToAsync(nameof(YeniBildirimPage));
+            await Shell.Current.GoToAsync(nameof(BildirimPage));
         }
         catch { }
     }
@@ -862,14 +619,7 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            int randevuId = 0;
-            
-            if (e?.Parameter is int id)
-            {
-                randevuId = id;
-            }
-
-            await Shell.Current.GoToAsync($"{nameof(BildirimGecmisiPage)}?randevuId={randevuId}");
+            await Shell.Current.GoToAsync(nameof(BildirimGecmisiPage));
         }
         catch { }
     }
@@ -878,7 +628,7 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            await Shell.Current.GoToAsync(nameof(BildirimPage));
+            await Shell.Current.GoToAsync(nameof(BildirimGecmisiPage));
         }
         catch { }
     }

@@ -3,19 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Maui.Controls.Shapes;
 using SydeVex.Mobil.Helpers;
-using SydeVex.Mobil.Models;
 using SydeVex.Mobil.Services;
 
 namespace SydeVex.Mobil.Pages;
 
 public partial class BildirimGecmisiPage : ContentPage
 {
-    private const int PageSize = 5;
-    private int _currentPage = 1;
-    private int _totalCount = 0;
-    private string _statusFilter = "";
-    private readonly List<BildirimOzeti> _allItems = [];
-
     private Border BackButton;
     private Entry FilterEntry;
     private Border RefreshButton;
@@ -32,11 +25,6 @@ public partial class BildirimGecmisiPage : ContentPage
     private Button PrevButton;
     private Label PageLabel;
     private Button NextButton;
-
-    public BildirimGecmisiPage()
-    {
-        InitializeComponent();
-    }
 
     [MemberNotNull(nameof(BackButton), nameof(FilterEntry), nameof(RefreshButton), nameof(StatusChipsContainer),
         nameof(ChipTumu), nameof(ChipBekliyor), nameof(ChipSunucuda), nameof(ChipTamamlandi), nameof(ChipHata),
@@ -225,10 +213,23 @@ public partial class BildirimGecmisiPage : ContentPage
             Children = { LoadingSpinner, StatusLabel }
         };
 
+        var deleteErrorsButton = new Button
+        {
+            Text = "Hatalıları Sil",
+            FontSize = 12,
+            HeightRequest = 32,
+            Padding = new Thickness(12, 4),
+            CornerRadius = 6,
+            BackgroundColor = (Color)GetResource("Danger"),
+            TextColor = Colors.White,
+            HorizontalOptions = LayoutOptions.End
+        };
+        deleteErrorsButton.Clicked += OnDeleteErrorsClicked;
+
         var topSection = new VerticalStackLayout
         {
             Spacing = 10,
-            Children = { searchCard, chipScroll, Loading }
+            Children = { searchCard, chipScroll, Loading, deleteErrorsButton }
         };
         Grid.SetRow(topSection, 0);
 
@@ -356,132 +357,116 @@ public partial class BildirimGecmisiPage : ContentPage
         chip.GestureRecognizers.Add(tap);
     }
 
-    protected override async void OnAppearing()
+    // MVVM XAML'deki DataTemplate'in kartı: BildirimGecmisiItemVm'e bağlı, dokununca OnCardTapped.
+    private sealed class ItemTemplateLoader
     {
-        base.OnAppearing();
-        _currentPage = 1;
-        _statusFilter = "";
-        UpdateChipActive(ChipTumu);
-        await LoadDataAsync();
-    }
+        public BildirimGecmisiPage root = null!;
 
-    private async Task LoadDataAsync()
-    {
-        ItemsCollection.ItemsSource = null;
-        Loading.IsVisible = true;
-
-        var deviceId = PreferencesHelper.DeviceId;
-        if (string.IsNullOrEmpty(deviceId))
+        public object LoadDataTemplate()
         {
-            Loading.IsVisible = false;
-            StatusLabel.Text = "⚠ Cihaz kaydı bulunamadı.";
-            ItemsCollection.ItemsSource = new List<BildirimOzeti>();
-            return;
+            var urunLabel = new Label
+            {
+                FontSize = 14,
+                FontAttributes = FontAttributes.Bold,
+                LineBreakMode = LineBreakMode.TailTruncation,
+                VerticalOptions = LayoutOptions.Center
+            };
+            urunLabel.SetBinding(Label.TextProperty, new Binding(nameof(BildirimGecmisiItemVm.UrunAdiText)));
+            urunLabel.SetAppThemeColor(Label.TextColorProperty, (Color)GetResource("Gray900"), (Color)GetResource("White"));
+
+            var statusLabel = new Label { FontSize = 10, FontAttributes = FontAttributes.Bold };
+            statusLabel.SetBinding(Label.TextProperty, new Binding(nameof(BildirimGecmisiItemVm.StatusText)));
+            statusLabel.SetBinding(Label.TextColorProperty, new Binding(nameof(BildirimGecmisiItemVm.StatusColor)));
+
+            var statusBadge = new Border
+            {
+                Padding = new Thickness(6, 2),
+                StrokeThickness = 1,
+                VerticalOptions = LayoutOptions.Center,
+                StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(4) },
+                Content = statusLabel
+            };
+            statusBadge.SetBinding(VisualElement.BackgroundColorProperty, new Binding(nameof(BildirimGecmisiItemVm.StatusBgColor)));
+            statusBadge.SetBinding(Border.StrokeProperty, new Binding(nameof(BildirimGecmisiItemVm.StatusBorderColor)));
+
+            var topRow = new Grid
+            {
+                ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
+                ColumnSpacing = 8
+            };
+            topRow.Add(urunLabel, 0, 0);
+            topRow.Add(statusBadge, 1, 0);
+
+            var infoRow = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star)
+                },
+                ColumnSpacing = 6
+            };
+            infoRow.Add(InfoCell("products.png", nameof(BildirimGecmisiItemVm.MalinMiktariText)), 0, 0);
+            infoRow.Add(InfoCell("amount.png", nameof(BildirimGecmisiItemVm.BirimFiyatText)), 1, 0);
+            infoRow.Add(InfoCell("#", nameof(BildirimGecmisiItemVm.KunyeNoText)), 2, 0);
+            infoRow.Add(InfoCell("calendar.png", nameof(BildirimGecmisiItemVm.TarihText)), 3, 0);
+
+            var errorLabel = new Label
+            {
+                FontSize = 11,
+                TextColor = Color.FromArgb("#B91C1C"),
+                LineBreakMode = LineBreakMode.TailTruncation,
+                MaxLines = 1
+            };
+            errorLabel.SetBinding(Label.TextProperty, new Binding(nameof(BildirimGecmisiItemVm.HataMesaji)));
+            var errorBox = new Border
+            {
+                BackgroundColor = Color.FromArgb("#FEF2F2"),
+                Stroke = Color.FromArgb("#FECACA"),
+                StrokeThickness = 1,
+                Padding = new Thickness(8, 6),
+                StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(6) },
+                Content = errorLabel
+            };
+            errorBox.SetBinding(VisualElement.IsVisibleProperty, new Binding(nameof(BildirimGecmisiItemVm.HasError)));
+
+            var accentBar = new BoxView();
+            accentBar.SetBinding(BoxView.ColorProperty, new Binding(nameof(BildirimGecmisiItemVm.StatusColor)));
+
+            var cardGrid = new Grid { ColumnDefinitions = { new ColumnDefinition(5), new ColumnDefinition(GridLength.Star) } };
+            cardGrid.Add(accentBar, 0, 0);
+            cardGrid.Add(new VerticalStackLayout
+            {
+                Padding = new Thickness(10, 8),
+                Spacing = 6,
+                Children = { topRow, infoRow, errorBox }
+            }, 1, 0);
+
+            var card = new Border
+            {
+                StrokeThickness = 1,
+                Padding = 0,
+                StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(10) },
+                Content = cardGrid
+            };
+            card.SetAppThemeColor(Border.StrokeProperty, (Color)GetResource("Gray200"), (Color)GetResource("Gray700"));
+            card.SetAppThemeColor(VisualElement.BackgroundColorProperty, Colors.White, (Color)GetResource("DarkCard"));
+            var tap = new TapGestureRecognizer();
+            tap.Tapped += root.OnCardTapped;
+            card.GestureRecognizers.Add(tap);
+
+            return new Grid { Padding = new Thickness(0, 0, 0, 8), Children = { card } };
         }
 
-        var result = await ApiService.GetNotificationsAsync(deviceId, _currentPage, PageSize, _statusFilter);
-        if (result != null)
+        private static HorizontalStackLayout InfoCell(string icon, string path)
         {
-            _totalCount = result.TotalCount;
-            _allItems.Clear();
-            _allItems.AddRange(result.Items);
-            StatusLabel.Text = $"{_totalCount} kayıt bulundu";
-            ItemsCollection.ItemsSource = _allItems;
-            UpdatePaginator();
+            var value = new Label { FontSize = 11, VerticalOptions = LayoutOptions.Center };
+            value.SetBinding(Label.TextProperty, new Binding(path));
+            value.SetAppThemeColor(Label.TextColorProperty, (Color)GetResource("Gray700"), (Color)GetResource("Gray300"));
+            View iconView = icon == "#"
+                ? new Label { Text = "#", FontSize = 12, FontAttributes = FontAttributes.Bold, TextColor = (Color)GetResource("Primary"), VerticalOptions = LayoutOptions.Center }
+                : new Image { Source = icon, HeightRequest = 14, WidthRequest = 14, VerticalOptions = LayoutOptions.Center };
+            return new HorizontalStackLayout { Spacing = 3, Children = { iconView, value } };
         }
-        else
-        {
-            StatusLabel.Text = "⚠ Bildirimler yüklenirken hata oluştu.";
-            ItemsCollection.ItemsSource = new List<BildirimOzeti>();
-            _totalCount = 0;
-            UpdatePaginator();
-        }
-
-        Loading.IsVisible = false;
-    }
-
-    private async void OnBackClicked(object? sender, TappedEventArgs e)
-    {
-        await Shell.Current.Navigation.PopAsync();
-    }
-
-    private async void OnFilterTextChanged(object? sender, TextChangedEventArgs e)
-    {
-        _currentPage = 1;
-        await LoadDataAsync();
-    }
-
-    private async void OnStatusChipTapped(object? sender, TappedEventArgs e)
-    {
-        if (sender is Border chip && chip.GestureRecognizers.FirstOrDefault() is TapGestureRecognizer tgr)
-        {
-            _statusFilter = tgr.CommandParameter?.ToString() ?? "";
-            UpdateChipActive(chip);
-            _currentPage = 1;
-            await LoadDataAsync();
-        }
-    }
-
-    private void UpdateChipActive(Border active)
-    {
-        ChipTumu.Style = Application.Current?.Resources["StatusChip"] as Style;
-        ChipBekliyor.Style = Application.Current?.Resources["StatusChip"] as Style;
-        ChipSunucuda.Style = Application.Current?.Resources["StatusChip"] as Style;
-        ChipTamamlandi.Style = Application.Current?.Resources["StatusChip"] as Style;
-        ChipHata.Style = Application.Current?.Resources["StatusChip"] as Style;
-
-        active.Style = Application.Current?.Resources["StatusChipActive"] as Style;
-
-        // Update label colors
-        UpdateChipLabel(ChipTumu, false);
-        UpdateChipLabel(ChipBekliyor, false);
-        UpdateChipLabel(ChipSunucuda, false);
-        UpdateChipLabel(ChipTamamlandi, false);
-        UpdateChipLabel(ChipHata, false);
-        UpdateChipLabel(active, true);
-    }
-
-    private void UpdateChipLabel(Border chip, bool isActive)
-    {
-        if (chip.Content is Label label)
-        {
-            label.TextColor = isActive
-                ? (Color)(Application.Current?.Resources["White"] ?? Colors.White)
-                : (Color)(Application.Current?.Resources["Gray900"] ?? Colors.Black);
-        }
-    }
-
-    private async void OnRefreshClicked(object? sender, TappedEventArgs e)
-    {
-        await LoadDataAsync();
-    }
-
-    private async void OnPrevClicked(object? sender, EventArgs e)
-    {
-        if (_currentPage > 1)
-        {
-            _currentPage--;
-            await LoadDataAsync();
-        }
-    }
-
-    private async void OnNextClicked(object? sender, EventArgs e)
-    {
-        int totalPages = (_totalCount + PageSize - 1) / PageSize;
-        if (_currentPage < totalPages)
-        {
-            _currentPage++;
-            await LoadDataAsync();
-        }
-    }
-
-    private void UpdatePaginator()
-    {
-        int totalPages = (_totalCount + PageSize - 1) / PageSize;
-        if (totalPages == 0) totalPages = 1;
-
-        PageLabel.Text = $"{_currentPage}/{totalPages}";
-        PrevButton.IsEnabled = _currentPage > 1;
-        NextButton.IsEnabled = _currentPage < totalPages;
     }
 }

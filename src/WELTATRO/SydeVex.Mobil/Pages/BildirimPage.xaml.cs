@@ -338,7 +338,7 @@ public partial class BildirimPage : ContentPage
                     birth = _lastScannedDogumTarihi;
                 }
 
-                await HandleUreticiLookupForTcAsync(tcDigits, isIkinci: false, suggestedNameFromScan: name, suggestedBirthFromScan: birth);
+                await HandleUreticiLookupForTcAsync(tcDigits, forcePrompt: false, prefillAdSoyad: name, prefillDogumTarihi: birth);
             }
         }
     }
