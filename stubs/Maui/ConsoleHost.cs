@@ -193,6 +193,8 @@ public sealed class ConsoleHost : IDisposable
         var page = Window.Navigation.CurrentPage;
         sb.AppendLine($"=== {page?.GetType().Name} ({shell?.CurrentRoute}) | tema: {Application.Current?.RequestedTheme} | ağ: {Connectivity.Current.NetworkAccess} ===");
         RenderPage(sb, page);
+        if (shell?.CurrentContent?.TabBar is { } tabs && Shell.GetTabBarIsVisible(page!) && Window.Navigation.NavigationStack.Count == 0)
+            sb.AppendLine("Sekmeler: " + string.Join(" | ", tabs.Items.Select(t => t == shell.CurrentContent ? $"[{t.Title}]" : t.Title)));
         foreach (var modal in Window.Navigation.ModalStack)
         {
             sb.AppendLine($"=== modal: {modal.GetType().Name} ===");
@@ -232,5 +234,14 @@ public sealed class ConsoleHost : IDisposable
         _ => null
     };
 
-    public void Dispose() => Ui.Dispose();
+    /// <summary>Closing the app: open modal pages get the back button first, so nothing waits on them.</summary>
+    public void Dispose()
+    {
+        for (var i = 0; i < 10 && Ui.Invoke(() => Window.Navigation.ModalStack.Count) > 0; i++)
+        {
+            Ui.Invoke(Window.Navigation.SendBackButton);
+            Ui.WaitSettled();
+        }
+        Ui.Dispose();
+    }
 }

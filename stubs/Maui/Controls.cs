@@ -470,10 +470,6 @@ namespace Microsoft.Maui.Controls
         public static void SetColumnSpan(BindableObject b, int value) => b.SetValue(ColumnSpanProperty, value);
         public static int GetRow(BindableObject b) => (int)b.GetValue(RowProperty);
         public static int GetColumn(BindableObject b) => (int)b.GetValue(ColumnProperty);
-
-        // Children of a grid in display order: by row, then column.
-        public override IEnumerable<Element> LogicalChildren =>
-            Children.OfType<Element>().Select((e, i) => (e, i)).OrderBy(x => GetRow(x.e)).ThenBy(x => GetColumn(x.e)).ThenBy(x => x.i).Select(x => x.e);
     }
 
     public static class GridExtensions
