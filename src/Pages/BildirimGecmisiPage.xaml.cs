@@ -14,8 +14,9 @@ public partial class BildirimGecmisiPage : ContentPage
             _loading = true;
             Loading.IsVisible = true;
             var affected = await _syncService.DeleteHataBildirimlerAsync(_firmaId);
-            StatusLabel.Text = affected > 0 ? $"{affected} kayıt silindi." : "Silinecek hata kaydı yok.";
+            _loading = false;
             await LoadPageAsync(false);
+            StatusLabel.Text = affected > 0 ? $"{affected} kayıt silindi." : "Silinecek hata kaydı yok.";
         }
         catch (Exception ex) { StatusLabel.Text = "Silme başarısız: " + ex.Message; }
         finally { Loading.IsVisible = false; _loading = false; }

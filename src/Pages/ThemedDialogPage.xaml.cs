@@ -89,7 +89,6 @@ public partial class ThemedDialogPage
 
     private async Task CloseAsync(bool result)
     {
-        Complete(result);
         try
         {
             var nav = Navigation;
@@ -101,6 +100,7 @@ public partial class ThemedDialogPage
         catch
         {
         }
+        Complete(result);
     }
 
     private void Complete(bool result)

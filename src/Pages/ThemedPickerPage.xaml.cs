@@ -38,9 +38,8 @@ public partial class ThemedPickerPage : ContentPage
 
     private async Task CloseAsync(int? index)
     {
-        if (!_tcs.TrySetResult(index))
-            return;
         if (Navigation.ModalStack.Count > 0 && Navigation.ModalStack.Last() == this)
             await Navigation.PopModalAsync(false);
+        _tcs.TrySetResult(index);
     }
 }

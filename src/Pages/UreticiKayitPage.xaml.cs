@@ -90,9 +90,9 @@ public partial class UreticiKayitPage : ContentPage
 
     private async Task CloseAsync(Uretici? uretici)
     {
-        _tcs.TrySetResult(uretici);
         if (Navigation.ModalStack.Count > 0 && Navigation.ModalStack.Last() == this)
             await Navigation.PopModalAsync(false);
+        _tcs.TrySetResult(uretici);
     }
 
     private void ShowError(string message)

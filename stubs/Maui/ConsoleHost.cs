@@ -171,6 +171,7 @@ public sealed class ConsoleHost : IDisposable
     {
         Label l => l.Text,
         Button b => b.Text,
+        Entry en => en.Placeholder,
         _ => null
     };
 
@@ -230,11 +231,18 @@ public sealed class ConsoleHost : IDisposable
         Switch s => s.IsToggled ? "Açık" : "Kapalı",
         ActivityIndicator a => a.IsRunning ? "çalışıyor" : null,
         Image i => i.Source?.ToString() is { Length: > 0 } src ? src : null,
-        View v when v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() => "(dokun)",
+        View v when v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() => "(dokun)" + StyleKey(v),
         _ => null
     };
 
     /// <summary>Closing the app: open modal pages get the back button first, so nothing waits on them.</summary>
+    /// <summary>The resource key of the element's style, so a chip shows which one is active.</summary>
+    static string StyleKey(VisualElement e) =>
+        e.Style != null && Application.Current != null && AllResources(Application.Current.Resources).FirstOrDefault(r => r.Value == e.Style).Key is { } key
+            ? $" {{{key}}}" : "";
+
+    static IEnumerable<KeyValuePair<string, object>> AllResources(ResourceDictionary d) => d.Concat(d.MergedDictionaries.SelectMany(AllResources));
+
     public void Dispose()
     {
         for (var i = 0; i < 10 && Ui.Invoke(() => Window.Navigation.ModalStack.Count) > 0; i++)

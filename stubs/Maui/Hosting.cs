@@ -59,7 +59,7 @@ namespace Microsoft.Maui.Hosting
         volatile bool _busy;
         long _lastWork = Environment.TickCount64;
 
-        public static UiThread? Current { get; private set; }
+        public static new UiThread? Current { get; private set; }
 
         /// <summary>Errors that escaped a handler (on a phone they would end the app).</summary>
         public ConcurrentQueue<Exception> Errors { get; } = new();

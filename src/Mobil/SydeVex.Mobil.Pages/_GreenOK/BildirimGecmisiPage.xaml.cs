@@ -210,7 +210,7 @@ public partial class BildirimGecmisiPage : ContentPage
             VerticalOptions = LayoutOptions.Center,
             Margin = new Thickness(4, 0),
             IsVisible = false,
-            Children = { LoadingSpinner, StatusLabel }
+            Children = { LoadingSpinner }
         };
 
         var deleteErrorsButton = new Button
@@ -229,7 +229,7 @@ public partial class BildirimGecmisiPage : ContentPage
         var topSection = new VerticalStackLayout
         {
             Spacing = 10,
-            Children = { searchCard, chipScroll, Loading, deleteErrorsButton }
+            Children = { searchCard, chipScroll, Loading, StatusLabel, deleteErrorsButton }
         };
         Grid.SetRow(topSection, 0);
 
