@@ -50,18 +50,12 @@ namespace Microsoft.Maui
         public static Keyboard Email { get; } = new();
         public static Keyboard Numeric { get; } = new();
         public static Keyboard Telephone { get; } = new();
-        public static Keyboard Text { get; } = new();
-        public static Keyboard Plain { get; } = new();
     }
 
     public class Easing
     {
-        public static Easing Linear { get; } = new();
         public static Easing CubicIn { get; } = new();
         public static Easing CubicOut { get; } = new();
-        public static Easing CubicInOut { get; } = new();
-        public static Easing SinOut { get; } = new();
-        public static Easing SinIn { get; } = new();
     }
 }
 
@@ -81,10 +75,6 @@ namespace Microsoft.Maui.Controls
         public static LayoutOptions Center => new(LayoutAlignment.Center, false);
         public static LayoutOptions End => new(LayoutAlignment.End, false);
         public static LayoutOptions Fill => new(LayoutAlignment.Fill, false);
-        public static LayoutOptions StartAndExpand => new(LayoutAlignment.Start, true);
-        public static LayoutOptions CenterAndExpand => new(LayoutAlignment.Center, true);
-        public static LayoutOptions EndAndExpand => new(LayoutAlignment.End, true);
-        public static LayoutOptions FillAndExpand => new(LayoutAlignment.Fill, true);
     }
 
     public class FocusEventArgs : EventArgs
@@ -118,8 +108,6 @@ namespace Microsoft.Maui.Controls
     public abstract class Brush : Element
     {
         public static Brush Black => new SolidColorBrush(Colors.Black);
-        public static Brush White => new SolidColorBrush(Colors.White);
-        public static Brush Transparent => new SolidColorBrush(Colors.Transparent);
         public static implicit operator Brush(Color color) => new SolidColorBrush(color);
     }
 
@@ -158,7 +146,6 @@ namespace Microsoft.Maui.Controls
     public class TapGestureRecognizer : Element, IGestureRecognizer
     {
         public object? CommandParameter { get; set; }
-        public int NumberOfTapsRequired { get; set; } = 1;
         public event EventHandler<TappedEventArgs>? Tapped;
         internal void SendTapped(View sender) => Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter));
     }
@@ -235,7 +222,6 @@ namespace Microsoft.Maui.Controls
         public LayoutOptions HorizontalOptions { get; set; } = LayoutOptions.Fill;
         public LayoutOptions VerticalOptions { get; set; } = LayoutOptions.Fill;
         public IList<IGestureRecognizer> GestureRecognizers { get; } = new List<IGestureRecognizer>();
-        public IList<Behavior> Behaviors { get; } = new List<Behavior>();
     }
 
     [ContentProperty(nameof(Text))]
@@ -254,8 +240,6 @@ namespace Microsoft.Maui.Controls
         public TextAlignment VerticalTextAlignment { get; set; }
         public double CharacterSpacing { get; set; }
         public int MaxLines { get; set; } = -1;
-        public string? FontFamily { get; set; }
-        public Thickness Padding { get; set; }
     }
 
     public class Button : View
@@ -273,7 +257,6 @@ namespace Microsoft.Maui.Controls
         public int CornerRadius { get => (int)GetValue(CornerRadiusProperty); set => SetValue(CornerRadiusProperty, value); }
         public Thickness Padding { get => (Thickness)GetValue(PaddingProperty); set => SetValue(PaddingProperty, value); }
         public double BorderWidth { get; set; }
-        public Color? BorderColor { get; set; }
         public event EventHandler? Clicked;
         public void SendClicked() { if (IsEnabled) Clicked?.Invoke(this, EventArgs.Empty); }
     }
@@ -295,7 +278,6 @@ namespace Microsoft.Maui.Controls
         public int MaxLength { get; set; } = int.MaxValue;
         public Keyboard Keyboard { get; set; } = Keyboard.Default;
         public ReturnType ReturnType { get; set; }
-        public TextAlignment HorizontalTextAlignment { get; set; }
         public event EventHandler<TextChangedEventArgs>? TextChanged;
         public event EventHandler? Completed;
         public void SendCompleted() => Completed?.Invoke(this, EventArgs.Empty);
@@ -307,14 +289,11 @@ namespace Microsoft.Maui.Controls
             propertyChanged: (b, _, _) => ((Picker)b).SelectedIndexChanged?.Invoke(b, EventArgs.Empty));
         public static readonly BindableProperty TitleProperty = BindableProperty.Create(nameof(Title), typeof(string), typeof(Picker));
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(Picker));
-        public static readonly BindableProperty TitleColorProperty = BindableProperty.Create(nameof(TitleColor), typeof(Color), typeof(Picker));
 
         IList? _itemsSource;
 
         public string? Title { get => (string?)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
         public Color TextColor { get => (Color)GetValue(TextColorProperty); set => SetValue(TextColorProperty, value); }
-        public Color TitleColor { get => (Color)GetValue(TitleColorProperty); set => SetValue(TitleColorProperty, value); }
-        public double FontSize { get; set; } = 14;
         public BindingBase? ItemDisplayBinding { get; set; }
 
         public IList? ItemsSource
@@ -351,8 +330,6 @@ namespace Microsoft.Maui.Controls
         public static readonly BindableProperty IsToggledProperty = BindableProperty.Create(nameof(IsToggled), typeof(bool), typeof(Switch),
             propertyChanged: (b, _, n) => ((Switch)b).Toggled?.Invoke(b, new ToggledEventArgs((bool)n)));
         public bool IsToggled { get => (bool)GetValue(IsToggledProperty); set => SetValue(IsToggledProperty, value); }
-        public Color? OnColor { get; set; }
-        public Color? ThumbColor { get; set; }
         public event EventHandler<ToggledEventArgs>? Toggled;
     }
 
@@ -428,13 +405,6 @@ namespace Microsoft.Maui.Controls
     public class VerticalStackLayout : StackBase { }
     public class HorizontalStackLayout : StackBase { }
 
-    public class StackLayout : StackBase
-    {
-        public StackOrientation Orientation { get; set; }
-    }
-
-    public enum StackOrientation { Vertical, Horizontal }
-
     public class RowDefinition
     {
         public RowDefinition() { }
@@ -492,7 +462,6 @@ namespace Microsoft.Maui.Controls
         readonly List<View> _itemViews = new();
 
         public SelectionMode SelectionMode { get; set; }
-        public object? EmptyView { get; set; }
 
         public IEnumerable? ItemsSource
         {
@@ -539,12 +508,6 @@ namespace Microsoft.Maui.Controls
         public static Task<bool> ScaleTo(this VisualElement view, double scale, uint length = 250, Easing? easing = null)
         {
             view.Scale = scale;
-            return Task.FromResult(true);
-        }
-
-        public static Task<bool> FadeTo(this VisualElement view, double opacity, uint length = 250, Easing? easing = null)
-        {
-            view.Opacity = opacity;
             return Task.FromResult(true);
         }
     }

@@ -108,7 +108,6 @@ public abstract class BindableObject : INotifyPropertyChanged
     INotifyPropertyChanged? _observed;
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    public event EventHandler? BindingContextChanged;
 
     public object GetValue(BindableProperty property)
     {
@@ -119,10 +118,6 @@ public abstract class BindableObject : INotifyPropertyChanged
     }
 
     public void SetValue(BindableProperty property, object? value) => SetLayer(_local, property, value);
-
-    public void ClearValue(BindableProperty property) => SetLayer(_local, property, null, remove: true);
-
-    public bool IsSet(BindableProperty property) => _local.ContainsKey(property) || _style.ContainsKey(property);
 
     internal void SetStyleValue(BindableProperty property, object? value) => SetLayer(_style, property, value);
 
@@ -177,7 +172,7 @@ public abstract class BindableObject : INotifyPropertyChanged
 
     void OnContextPropertyChanged(object? sender, PropertyChangedEventArgs e) => ApplyBindings();
 
-    protected virtual void OnBindingContextChanged() => BindingContextChanged?.Invoke(this, EventArgs.Empty);
+    protected virtual void OnBindingContextChanged() { }
 
     public void SetBinding(BindableProperty targetProperty, BindingBase binding)
     {
@@ -276,9 +271,6 @@ public class Element : BindableObject
         }
     }
 
-    public string? StyleId { get; set; }
-    public string? AutomationId { get; set; }
-
     /// <summary>The x:Name this element was given.</summary>
     public string? XName { get; internal set; }
 
@@ -321,7 +313,5 @@ public sealed class ElementList<T> : System.Collections.ObjectModel.Collection<T
 
 public interface IDispatcher
 {
-    bool Dispatch(Action action);
     Task DispatchAsync(Action action);
-    Task DispatchAsync(Func<Task> action);
 }

@@ -47,9 +47,7 @@ namespace Microsoft.Maui.ApplicationModel
     internal sealed class MainThreadDispatcher : Controls.IDispatcher
     {
         public static MainThreadDispatcher Instance { get; } = new();
-        public bool Dispatch(Action action) { MainThread.BeginInvokeOnMainThread(action); return true; }
         public Task DispatchAsync(Action action) => MainThread.InvokeOnMainThreadAsync(action);
-        public Task DispatchAsync(Func<Task> action) => MainThread.InvokeOnMainThreadAsync(action);
     }
 
     public enum BrowserLaunchMode { SystemPreferred, External }
@@ -95,7 +93,6 @@ namespace Microsoft.Maui.Storage
     {
         public FileResult(string fullPath) => FullPath = fullPath;
         public string FullPath { get; }
-        public string FileName => Path.GetFileName(FullPath);
         public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(File.OpenRead(FullPath));
     }
 

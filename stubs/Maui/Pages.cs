@@ -21,16 +21,13 @@ public class Application : Element, IApplication
     public ResourceDictionary Resources { get; set; } = new();
     public IReadOnlyList<Window> Windows => _windows;
     public AppTheme RequestedTheme => _userAppTheme == AppTheme.Unspecified ? AppTheme.Light : _userAppTheme;
-    public event EventHandler<AppThemeChangedEventArgs>? RequestedThemeChanged;
 
     public AppTheme UserAppTheme
     {
         get => _userAppTheme;
         set
         {
-            if (_userAppTheme == value) return;
             _userAppTheme = value;
-            RequestedThemeChanged?.Invoke(this, new AppThemeChangedEventArgs(RequestedTheme));
         }
     }
 
@@ -45,12 +42,6 @@ public class Application : Element, IApplication
         window.Navigation.ShowRoot();
         return window;
     }
-}
-
-public class AppThemeChangedEventArgs : EventArgs
-{
-    public AppThemeChangedEventArgs(AppTheme requestedTheme) => RequestedTheme = requestedTheme;
-    public AppTheme RequestedTheme { get; }
 }
 
 public class Window : Element
@@ -167,7 +158,6 @@ public sealed class NavigationProxy : INavigation
 public class Page : VisualElement
 {
     public string? Title { get; set; }
-    public Thickness Padding { get; set; }
     public event EventHandler? Appearing;
     public event EventHandler? Disappearing;
 
@@ -287,7 +277,6 @@ public class Shell : Page
     public static readonly BindableProperty PresentationModeProperty = BindableProperty.CreateAttached("PresentationMode", typeof(PresentationMode), typeof(Shell));
 
     public static void SetNavBarIsVisible(BindableObject obj, bool value) => obj.SetValue(NavBarIsVisibleProperty, value);
-    public static bool GetNavBarIsVisible(BindableObject obj) => (bool)obj.GetValue(NavBarIsVisibleProperty);
     public static void SetTabBarIsVisible(BindableObject obj, bool value) => obj.SetValue(TabBarIsVisibleProperty, value);
     public static bool GetTabBarIsVisible(BindableObject obj) => (bool)obj.GetValue(TabBarIsVisibleProperty);
     public static void SetFlyoutBehavior(BindableObject obj, FlyoutBehavior value) => obj.SetValue(FlyoutBehaviorProperty, value);
