@@ -33,7 +33,8 @@ public static class TestApp
         ApiUrl = Server.Urls.First() + "/api/mobile/";
         Environment.SetEnvironmentVariable("SYDEVEX_DATA_DIR", DataDir);
         Environment.SetEnvironmentVariable("SYDEVEX_API_URL", ApiUrl);
-        MauiProgram.CreateMauiApp();
+        // This first app serves MauiProgram's connectivity handler for the whole run: give it the server now.
+        MauiProgram.CreateMauiApp().Services.GetService(typeof(Services.ApiService));
     }
 
     /// <summary>Starts the app; keepData keeps the data folder of the previous start (a restart).</summary>
