@@ -438,8 +438,6 @@ namespace Microsoft.Maui.Controls
         public static void SetColumn(BindableObject b, int value) => b.SetValue(ColumnProperty, value);
         public static void SetRowSpan(BindableObject b, int value) => b.SetValue(RowSpanProperty, value);
         public static void SetColumnSpan(BindableObject b, int value) => b.SetValue(ColumnSpanProperty, value);
-        public static int GetRow(BindableObject b) => (int)b.GetValue(RowProperty);
-        public static int GetColumn(BindableObject b) => (int)b.GetValue(ColumnProperty);
     }
 
     public static class GridExtensions
