@@ -2,6 +2,8 @@
 // (MauiApp → App → its Window → Shell), prints the visible elements, and reads one command a line:
 // show | tap <target> | type <target> <text> | enter <target> | toggle <target> | back
 // tab <title> | net on|off | photo <file>|none | quit          (<target>: x:Name, visible text or [n])
+// A Picker the app opens no popup for (today GidecekIsletmeTuruPicker) is the phone's own list:
+// `type <picker> <row text>` chooses a row.
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
