@@ -12,6 +12,8 @@ public class TapAnimationBehavior : Behavior<View>
         nameof(Duration), typeof(uint), typeof(TapAnimationBehavior), (uint)80);
 
     View? _view;
+    TapGestureRecognizer? _tap;
+    PointerGestureRecognizer? _pointer;
 
     public double Scale
     {
@@ -33,17 +35,21 @@ public class TapAnimationBehavior : Behavior<View>
         var tap = new TapGestureRecognizer();
         tap.Tapped += OnTapped;
         bindable.GestureRecognizers.Add(tap);
+        _tap = tap;
 
         var pointer = new PointerGestureRecognizer();
         pointer.PointerPressed += OnPointerPressed;
         pointer.PointerReleased += OnPointerReleased;
         pointer.PointerExited += OnPointerReleased;
         bindable.GestureRecognizers.Add(pointer);
+        _pointer = pointer;
     }
 
     protected override void OnDetachingFrom(View bindable)
     {
         base.OnDetachingFrom(bindable);
+        if (_tap != null) bindable.GestureRecognizers.Remove(_tap);
+        if (_pointer != null) bindable.GestureRecognizers.Remove(_pointer);
         _view = null;
     }
 

@@ -130,25 +130,25 @@ namespace SydeVex.Mobil
 
         private async void GirisIconGestureRecognizer_Tapped(object sender, TappedEventArgs e)
         {
-            ((Microsoft.Maui.Controls.VisualElement?)sender)?.ScaleTo(0.88, 80, Easing.CubicOut);
+            OnIconTapAnimation(sender as View);
             await Shell.Current.GoToAsync($"{nameof(SydeVex.Mobil.Pages.BildirimPage)}?Tur=1");
         }
 
         private async void CikisIconGestureRecognizer_Tapped(object sender, TappedEventArgs e)
         {
-            ((Microsoft.Maui.Controls.VisualElement?)sender)?.ScaleTo(0.88, 80, Easing.CubicOut);
+            OnIconTapAnimation(sender as View);
             await Shell.Current.GoToAsync($"{nameof(SydeVex.Mobil.Pages.BildirimPage)}?Tur=2");
         }
 
         private async void GecmisIconGestureRecognizer_Tapped(object sender, TappedEventArgs e)
         {
-            ((Microsoft.Maui.Controls.VisualElement?)sender)?.ScaleTo(0.88, 80, Easing.CubicOut);
+            OnIconTapAnimation(sender as View);
             await Shell.Current.GoToAsync(nameof(SydeVex.Mobil.Pages.BildirimGecmisiPage));
         }
 
         private async void AyarlarIconGestureRecognizer_Tapped(object sender, TappedEventArgs e)
         {
-            ((Microsoft.Maui.Controls.VisualElement?)sender)?.ScaleTo(0.88, 80, Easing.CubicOut);
+            OnIconTapAnimation(sender as View);
             await Shell.Current.GoToAsync(nameof(SydeVex.Mobil.Pages.SettingsPage));
         }
     }

@@ -62,11 +62,11 @@ public partial class BildirimGecmisiPage : ContentPage
                 item.IsRead = 1;
             if (items.Count > 0)
                 await db.SaveChangesAsync();
-
-            foreach (var n in entries.Where(n => n.IsRead != 1))
-                n.IsRead = 1;
-            await db.SaveChangesAsync();
         }
+
+        foreach (var n in entries.Where(n => n.IsRead != 1))
+            n.IsRead = 1;
+        await db.SaveChangesAsync();
     }
 
     private async void OnItemTapped(object? sender, TappedEventArgs e)

@@ -48,7 +48,7 @@ public partial class SettingsPage : ContentPage
                 return;
             }
     
-            var currentTheme = Application.Current?.UserAppTheme ?? Application.Current?.RequestedTheme ?? AppTheme.Light;
+            var currentTheme = Application.Current?.RequestedTheme ?? AppTheme.Light;
             DarkModeSwitch.IsToggled = currentTheme == AppTheme.Dark;
         }
         finally

@@ -68,11 +68,11 @@ public partial class ThemedDialogPage
         // Donanım geri tuşu = Tamam / iptal davran.
         if (_hasCancel)
         {
-            Complete(false);
+            _ = CloseAsync(false);
         }
         else
         {
-            Complete(true);
+            _ = CloseAsync(true);
         }
         return true;
     }

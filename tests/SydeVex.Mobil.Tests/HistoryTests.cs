@@ -108,6 +108,7 @@ public class HistoryTests
         Assert.Equal(1, await Count("987650000040"));       // künye (a long)
         Assert.Equal(0, await Count("987650000099"));
         Assert.Equal(1, await Count("ali"));                // counter party of the local record
+        Assert.Equal(1, await Count(TestApp.KnownTc));      // its TC: all digits, still a text field
         Assert.Equal(15, await Count("lisans"));            // error text
         Assert.Equal(10, await Count(null, "Tamamlandi"));  // "2" and "Tamamlandi"
         Assert.Equal(5, await Count(null, "2"));            // a number matches only itself

@@ -56,11 +56,24 @@ public class MainPageTests
             host.Service<ApiService>().SetAutoSyncStageAsync("firma").Wait();
         }
 
-        using var restarted = TestApp.Start(keepData: true);
-        Assert.Contains("Button: [Başlayalım]", restarted.Screen());
-        var after = Metas(restarted);
-        Assert.Equal(before[1].LastSyncDate, after[1].LastSyncDate);  // FullSync
-        Assert.True(after[0].LastSyncDate > before[0].LastSyncDate);   // FirmaSync
-        restarted.Do("tap Başlayalım");
+        using (var restarted = TestApp.Start(keepData: true))
+        {
+            Assert.Contains("Button: [Başlayalım]", restarted.Screen());
+            var after = Metas(restarted);
+            Assert.Equal(before[1].LastSyncDate, after[1].LastSyncDate);  // FullSync
+            Assert.True(after[0].LastSyncDate > before[0].LastSyncDate);   // FirmaSync
+            restarted.Do("tap Başlayalım");
+
+            // A start-up sync that throws lifts its overlay and shows the error.
+            restarted.Service<ApiService>().SetAutoSyncStageAsync("firma").Wait();
+            using var db = restarted.Service<IDbContextFactory<MobilDbContext>>().CreateDbContext();
+            db.Database.ExecuteSqlRaw("DROP TABLE Depolar");
+        }
+
+        using var failed = TestApp.Start(keepData: true);
+        var failedScreen = failed.Screen();
+        Assert.DoesNotContain("Firma verileri indiriliyor...", failedScreen);
+        Assert.Contains("no such table: Depolar", failedScreen);
+        Assert.DoesNotContain("modal", failed.Do("tap Tamam"));
     }
 }

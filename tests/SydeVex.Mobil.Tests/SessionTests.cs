@@ -78,11 +78,15 @@ public class SessionTests
         Assert.DoesNotContain("modal", host.Do("tap Hayır"));
         Assert.True(host.Service<ApiService>().HasValidOnlineSessionAsync().Result);
 
-        // The back button answers the dialog with "cancel"; the page stays until it is closed.
+        // The back button answers the dialog with "cancel" and closes it.
         host.Do("tap OTURUMU KAPAT");
-        host.Do("back");
-        Assert.StartsWith("=== SettingsPage", host.Do("tap Hayır"));
+        Assert.DoesNotContain("modal", host.Do("back"));
         Assert.True(host.Service<ApiService>().HasValidOnlineSessionAsync().Result);
+
+        // An app with no window yet shows no dialog: a confirmation is not taken as a yes.
+        var app = Microsoft.Maui.Controls.Application.Current;
+        try { _ = new App(); Assert.False(host.Service<DialogService>().ConfirmAsync("Çıkış", "Emin misiniz?").Result); }
+        finally { Microsoft.Maui.Controls.Application.Current = app; }
 
         LeaveUnobservedFault();
         for (var i = 0; i < 20 && !screen.Contains("Arka plan hatası"); i++)

@@ -170,6 +170,7 @@ public partial class BildirimGecmisiPage : ContentPage
             }
 
             StatusLabel.Text = "Güncellendi.";
+            _loading = false;
             await LoadPageAsync();
         }
         catch (Exception ex)
@@ -236,26 +237,18 @@ public partial class BildirimGecmisiPage : ContentPage
         var urunCinsIds = items.Select(x => x.MalinCinsiId).Where(x => x > 0).Distinct().ToList();
         var malinNiteligiIds = items.Select(x => x.MalinNiteligi).Where(x => x > 0).Distinct().ToList();
 
-        var tBirimMap = db.UrunBirimleri.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.UrunBirimAdi);
-        var tUrunMap = urunIds.Count == 0 ? Task.FromResult(new Dictionary<int, string>()) :
-            db.Urunler.AsNoTracking().Where(x => urunIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.UrunAdi);
-        var tBildirimTuruMap = bildirimTuruIds.Count == 0 ? Task.FromResult(new Dictionary<int, string>()) :
-            db.BildirimTurleri.AsNoTracking().Where(x => bildirimTuruIds.Contains(x.Id))
+        var birimMap = await db.UrunBirimleri.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.UrunBirimAdi);
+        var urunMap = urunIds.Count == 0 ? new Dictionary<int, string>() :
+            await db.Urunler.AsNoTracking().Where(x => urunIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.UrunAdi);
+        var bildirimTuruMap = bildirimTuruIds.Count == 0 ? new Dictionary<int, string>() :
+            await db.BildirimTurleri.AsNoTracking().Where(x => bildirimTuruIds.Contains(x.Id))
                 .ToDictionaryAsync(x => x.Id, x => x.BildirimTuruAdi);
-        var tUrunCinsMap = urunCinsIds.Count == 0 ? Task.FromResult(new Dictionary<int, string>()) :
-            db.UrunCinsleri.AsNoTracking().Where(x => urunCinsIds.Contains(x.Id))
+        var urunCinsMap = urunCinsIds.Count == 0 ? new Dictionary<int, string>() :
+            await db.UrunCinsleri.AsNoTracking().Where(x => urunCinsIds.Contains(x.Id))
                 .ToDictionaryAsync(x => x.Id, x => x.UrunCinsAdi);
-        var tMalinNiteligiMap = malinNiteligiIds.Count == 0 ? Task.FromResult(new Dictionary<int, string>()) :
-            db.MalinNitelikleri.AsNoTracking().Where(x => malinNiteligiIds.Contains(x.Id))
+        var malinNiteligiMap = malinNiteligiIds.Count == 0 ? new Dictionary<int, string>() :
+            await db.MalinNitelikleri.AsNoTracking().Where(x => malinNiteligiIds.Contains(x.Id))
                 .ToDictionaryAsync(x => x.Id, x => x.MalinNiteligiAdi);
-
-        await Task.WhenAll(tUrunMap, tBildirimTuruMap, tBirimMap, tUrunCinsMap, tMalinNiteligiMap);
-
-        var urunMap = tUrunMap.Result;
-        var bildirimTuruMap = tBildirimTuruMap.Result;
-        var birimMap = tBirimMap.Result;
-        var urunCinsMap = tUrunCinsMap.Result;
-        var malinNiteligiMap = tMalinNiteligiMap.Result;
 
         var result = new List<BildirimGecmisiItemVm>(items.Count);
         foreach (var x in items)

@@ -113,61 +113,38 @@ public partial class BildirimPage : ContentPage
 
                 await using var db = await _dbFactory.CreateDbContextAsync();
 
-                var tBildirimTurleri = db.BildirimTurleri.OrderBy(x => x.BildirimTuruAdi).ToListAsync();
-                var tSifatlar = db.Sifatlar.OrderBy(x => x.SifatAdi).ToListAsync();
-                var tUretimSekilleri = db.UretimSekilleri.OrderBy(x => x.UretimSekliAdi).ToListAsync();
-                var tUrunBirimleri = db.UrunBirimleri.OrderBy(x => x.UrunBirimAdi).ToListAsync();
-                var tMalinNitelikleri = db.MalinNitelikleri.OrderBy(x => x.MalinNiteligiAdi).ToListAsync();
-                var tUlkeler = db.Ulkeler.OrderBy(x => x.UlkeAdi).ToListAsync();
-                var tIsletmeTurleri = db.IsletmeTurleri.OrderBy(x => x.IsletmeTuruAdi).ToListAsync();
-                var tBelgeTipleri = db.BelgeTipleri.OrderBy(x => x.BelgeTipiAdi).ToListAsync();
-                var tIller = db.Iller.OrderBy(x => x.IlAdi).ToListAsync();
-                var tIlceler = db.Ilceler.OrderBy(x => x.IlceAdi).ToListAsync();
-                var tBeldeler = db.Beldeler.OrderBy(x => x.BeldeAdi).ToListAsync();
+                _bildirimTurleri = await db.BildirimTurleri.OrderBy(x => x.BildirimTuruAdi).ToListAsync();
+                _sifatlar = await db.Sifatlar.OrderBy(x => x.SifatAdi).ToListAsync();
+                _uretimSekilleri = await db.UretimSekilleri.OrderBy(x => x.UretimSekliAdi).ToListAsync();
+                _urunBirimleri = await db.UrunBirimleri.OrderBy(x => x.UrunBirimAdi).ToListAsync();
+                _malinNitelikleri = await db.MalinNitelikleri.OrderBy(x => x.MalinNiteligiAdi).ToListAsync();
+                _ulkeler = await db.Ulkeler.OrderBy(x => x.UlkeAdi).ToListAsync();
+                _isletmeTurleri = await db.IsletmeTurleri.OrderBy(x => x.IsletmeTuruAdi).ToListAsync();
+                _belgeTipleri = await db.BelgeTipleri.OrderBy(x => x.BelgeTipiAdi).ToListAsync();
+                _iller = await db.Iller.OrderBy(x => x.IlAdi).ToListAsync();
+                _ilceler = await db.Ilceler.OrderBy(x => x.IlceAdi).ToListAsync();
+                _beldeler = await db.Beldeler.OrderBy(x => x.BeldeAdi).ToListAsync();
 
-                var tFirmaAktifUrunler = db.FirmaAktifUrunler.Where(x => x.FirmaId == _firmaId.Value).ToListAsync();
+                _firmaAktifUrunler = await db.FirmaAktifUrunler.Where(x => x.FirmaId == _firmaId.Value).ToListAsync();
 
-                var tDepolar = db.Depolar
+                _depolar = await db.Depolar
                     .Where(x => x.FirmaId == _firmaId.Value)
                     .OrderBy(x => x.DepoAdi)
                     .ToListAsync();
 
-                var tSubeler = db.Subeler
+                _subeler = await db.Subeler
                     .Where(x => x.FirmaId == _firmaId.Value)
                     .OrderBy(x => x.SubeAdi)
                     .ToListAsync();
 
-                var tHaliciIsyerleri = db.HaliciIsyerleri
+                _haliciIsyerleri = await db.HaliciIsyerleri
                     .Where(x => x.FirmaId == _firmaId.Value)
                     .OrderBy(x => x.IsyeriAdi)
                     .ToListAsync();
 
-                var tUreticiler = db.Ureticiler
+                _ureticiler = await db.Ureticiler
                     .Where(x => x.FirmaId == _firmaId.Value)
                     .ToListAsync();
-
-                await Task.WhenAll(
-                    tBildirimTurleri, tSifatlar, tUretimSekilleri, tUrunBirimleri,
-                    tMalinNitelikleri, tUlkeler, tIsletmeTurleri, tBelgeTipleri,
-                    tIller, tIlceler, tBeldeler, tFirmaAktifUrunler,
-                    tDepolar, tSubeler, tHaliciIsyerleri, tUreticiler);
-
-                _bildirimTurleri = tBildirimTurleri.Result;
-                _sifatlar = tSifatlar.Result;
-                _uretimSekilleri = tUretimSekilleri.Result;
-                _urunBirimleri = tUrunBirimleri.Result;
-                _malinNitelikleri = tMalinNitelikleri.Result;
-                _ulkeler = tUlkeler.Result;
-                _isletmeTurleri = tIsletmeTurleri.Result;
-                _belgeTipleri = tBelgeTipleri.Result;
-                _iller = tIller.Result;
-                _ilceler = tIlceler.Result;
-                _beldeler = tBeldeler.Result;
-                _firmaAktifUrunler = tFirmaAktifUrunler.Result;
-                _depolar = tDepolar.Result;
-                _subeler = tSubeler.Result;
-                _haliciIsyerleri = tHaliciIsyerleri.Result;
-                _ureticiler = tUreticiler.Result;
 
                 _urunCinsleri = await db.UrunCinsleri.OrderBy(x => x.UrunCinsAdi).ToListAsync();
 

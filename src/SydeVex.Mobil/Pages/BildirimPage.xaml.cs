@@ -416,7 +416,7 @@ public partial class BildirimPage : ContentPage
 
             try
             {
-                if (line1.Length >= 26)
+                if (line1.Length >= 29)
                 {
                     var tcPart = line1.Substring(14, 15).Replace("<", "").Trim();
                     if (tcPart.Length >= 11)

@@ -91,7 +91,7 @@ public sealed class DialogService
                     var navigation = Shell.Current?.Navigation ?? Application.Current?.Windows.FirstOrDefault()?.Page?.Navigation;
                     if (navigation == null)
                     {
-                        tcs.TrySetResult(true);
+                        tcs.TrySetResult(false);
                         return;
                     }
 
@@ -129,7 +129,7 @@ public sealed class DialogService
                 {
                 }
 
-                return true;
+                return false;
             }
 
             return await tcs.Task;

@@ -56,16 +56,22 @@ public class SyncService
         filter = (filter ?? string.Empty).Trim();
         if (!string.IsNullOrWhiteSpace(filter))
         {
+            // TC/vergi no ve belge no da yalnız rakamdan oluşabilir.
+            var matchingNumberUniqueIds = db.BildirimIslemKayitlari
+                .Where(x => x.FirmaId == firmaId && (x.IkinciKisiTcKimlikVergiNo == filter || x.BelgeNo == filter))
+                .Select(x => x.UniqueId);
+
             if (int.TryParse(filter, out var filterInt))
             {
                 query = query.Where(x =>
                     x.ServerBildirimId == filterInt ||
                     x.MalinKodNo == filterInt ||
-                    x.BildirimTuru == filterInt);
+                    x.BildirimTuru == filterInt ||
+                    matchingNumberUniqueIds.Contains(x.UniqueId));
             }
             else if (long.TryParse(filter, out var filterLong))
             {
-                query = query.Where(x => x.KunyeNo.HasValue && x.KunyeNo.Value == filterLong);
+                query = query.Where(x => (x.KunyeNo.HasValue && x.KunyeNo.Value == filterLong) || matchingNumberUniqueIds.Contains(x.UniqueId));
             }
             else
             {

@@ -232,6 +232,7 @@ public partial class MainPage : ContentPage
             ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
             Children = { sonBildirimlerLabel, TumunuGorButton }
         };
+        Grid.SetColumn(TumunuGorButton, 1);
 
         var yukleniyorLabel = new Label { Text = "Yükleniyor...", FontSize = 12, VerticalOptions = LayoutOptions.Center };
         SetThemeColor(yukleniyorLabel, Label.TextColorProperty, "Gray500", "Gray400");
@@ -485,7 +486,11 @@ public partial class MainPage : ContentPage
             await LoadRecentNotificationsAsync();
             await LoadLastSyncAsync();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            BlockingOverlay.IsVisible = false;
+            await _dialogService.ShowAsync("Hata", $"Veriler yüklenirken hata oluştu: {ex.Message}", "Tamam", DialogKind.Error);
+        }
     }
 
     private async Task RunAutoSyncAsync()
@@ -583,7 +588,10 @@ public partial class MainPage : ContentPage
                 }
             });
         }
-        catch { }
+        catch
+        {
+            BildirimPreviewLoading.IsVisible = false;
+        }
     }
 
     private async Task LoadLastSyncAsync()

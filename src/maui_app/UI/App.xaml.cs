@@ -38,6 +38,7 @@ public partial class App : Application
         // TaskScheduler unobserved
         TaskScheduler.UnobservedTaskException += async (s, args) =>
         {
+            args.SetObserved();
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
                 try
@@ -50,7 +51,6 @@ public partial class App : Application
                     // ignore
                 }
             });
-            args.SetObserved();
         };
     }
 

@@ -80,9 +80,9 @@ public sealed class BildirimGecmisiItemVm
 
     public bool HasError => !string.IsNullOrWhiteSpace(HataMesaji);
 
-    public string InitialLetter => string.IsNullOrWhiteSpace(UrunAdiText)
+    public string InitialLetter => string.IsNullOrWhiteSpace(UrunAdi)
         ? "?"
-        : UrunAdiText.Substring(0, 1).ToUpperInvariant();
+        : UrunAdi.Substring(0, 1).ToUpperInvariant();
 
     private static string NormalizeStatus(string? raw)
     {
