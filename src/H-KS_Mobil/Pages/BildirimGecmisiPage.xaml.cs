@@ -143,6 +143,8 @@ public partial class BildirimGecmisiPage : ContentPage
     private async Task RefreshFromApiAsync()
     {
         if (_loading) return;
+        var filter = _filter;
+        var statusFilter = _statusFilter;
         try
         {
             _loading = true;
@@ -181,6 +183,10 @@ public partial class BildirimGecmisiPage : ContentPage
         {
             Loading.IsVisible = false;
             _loading = false;
+
+            // Yenileme sürerken filtre değiştiyse güncel filtreyle yeniden yükle
+            if (filter != _filter || statusFilter != _statusFilter)
+                await LoadPageAsync(resetToFirstPage: true);
         }
     }
 
