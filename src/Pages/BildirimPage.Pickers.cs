@@ -26,8 +26,8 @@ public partial class BildirimPage : ContentPage
 
         IkinciKisiSifatPicker.ItemsSource = _sifatlar;
         IkinciKisiSifatPicker.ItemDisplayBinding = new Binding("SifatAdi");
-        var defaultSifat2 = _sifatlar.FirstOrDefault(x => x.SifatAdi.Contains("Üretici", StringComparison.OrdinalIgnoreCase));
-        if (defaultSifat2 != null) IkinciKisiSifatPicker.SelectedItem = defaultSifat2;
+        var defaultIkinciKisiSifat = _sifatlar.FirstOrDefault(x => x.SifatAdi.Contains("Üretici", StringComparison.OrdinalIgnoreCase));
+        if (defaultIkinciKisiSifat != null) IkinciKisiSifatPicker.SelectedItem = defaultIkinciKisiSifat;
         IkinciKisiSifatPicker.IsEnabled = false;
 
         UrunPicker.ItemsSource = _urunler;
@@ -50,14 +50,14 @@ public partial class BildirimPage : ContentPage
 
         GelenUlkePicker.ItemsSource = _ulkeler;
         GelenUlkePicker.ItemDisplayBinding = new Binding("UlkeAdi");
-        var turkei = _ulkeler.FirstOrDefault(u => u.Id == 201);
-        if (turkei != null)
+        var turkiye = _ulkeler.FirstOrDefault(u => u.Id == 201);
+        if (turkiye != null)
         {
-            GelenUlkePicker.SelectedItem = turkei;
+            GelenUlkePicker.SelectedItem = turkiye;
         }
         GidecekUlkePicker.ItemsSource = _ulkeler;
         GidecekUlkePicker.ItemDisplayBinding = new Binding("UlkeAdi");
-        if (turkei != null) GidecekUlkePicker.SelectedItem = turkei;
+        if (turkiye != null) GidecekUlkePicker.SelectedItem = turkiye;
 
         GidecekIsletmeTuruPicker.ItemsSource = _isletmeTurleri;
         GidecekIsletmeTuruPicker.ItemDisplayBinding = new Binding("IsletmeTuruAdi");
@@ -189,35 +189,35 @@ public partial class BildirimPage : ContentPage
         if (GidecekIsletmeTuruPicker.SelectedItem is IsletmeTuru selectedTur)
         {
             var turId = selectedTur.Id;
-            var placeholderList = new List<object>();
+            var isyerleri = new List<object>();
 
             if (turId == 1 || selectedTur.IsletmeTuruAdi.Contains("Depo", StringComparison.OrdinalIgnoreCase))
             {
                 _selectedIsletmeTuruType = "Depo";
-                placeholderList.AddRange(_depolar.Select(d => new { Id = d.Id, Adi = d.DepoAdi }));
+                isyerleri.AddRange(_depolar.Select(d => new { Id = d.Id, Adi = d.DepoAdi }));
             }
             else if (selectedTur.IsletmeTuruAdi.Contains("Şube", StringComparison.OrdinalIgnoreCase) || selectedTur.IsletmeTuruAdi.Contains("Mağaza", StringComparison.OrdinalIgnoreCase))
             {
                 _selectedIsletmeTuruType = "Sube";
-                placeholderList.AddRange(_subeler.Select(s => new { Id = s.Id, Adi = s.SubeAdi }));
+                isyerleri.AddRange(_subeler.Select(s => new { Id = s.Id, Adi = s.SubeAdi }));
             }
             else if (selectedTur.IsletmeTuruAdi.Contains("Hal", StringComparison.OrdinalIgnoreCase) || selectedTur.IsletmeTuruAdi.Contains("Toptancı", StringComparison.OrdinalIgnoreCase))
             {
                 _selectedIsletmeTuruType = "HaliciIsyeri";
-                placeholderList.AddRange(_haliciIsyerleri.Select(h => new { Id = h.Id, Adi = h.IsyeriAdi }));
+                isyerleri.AddRange(_haliciIsyerleri.Select(h => new { Id = h.Id, Adi = h.IsyeriAdi }));
             }
             else
             {
                 _selectedIsletmeTuruType = "Karisik";
-                placeholderList.AddRange(_depolar.Select(d => new { Id = d.Id, Adi = "[Depo] " + d.DepoAdi }));
-                placeholderList.AddRange(_subeler.Select(s => new { Id = s.Id, Adi = "[Şube] " + s.SubeAdi }));
-                placeholderList.AddRange(_haliciIsyerleri.Select(h => new { Id = h.Id, Adi = "[Hal] " + h.IsyeriAdi }));
+                isyerleri.AddRange(_depolar.Select(d => new { Id = d.Id, Adi = "[Depo] " + d.DepoAdi }));
+                isyerleri.AddRange(_subeler.Select(s => new { Id = s.Id, Adi = "[Şube] " + s.SubeAdi }));
+                isyerleri.AddRange(_haliciIsyerleri.Select(h => new { Id = h.Id, Adi = "[Hal] " + h.IsyeriAdi }));
             }
 
-            GidecekIsyeriPicker.ItemsSource = placeholderList;
+            GidecekIsyeriPicker.ItemsSource = isyerleri;
             GidecekIsyeriPicker.ItemDisplayBinding = new Binding("Adi");
             GidecekIsyeriPicker.SelectedIndex = -1;
-            GidecekIsyeriPicker.Title = placeholderList.Count > 0 ? "Seçiniz..." : "İşyeri bulunamadı";
+            GidecekIsyeriPicker.Title = isyerleri.Count > 0 ? "Seçiniz..." : "İşyeri bulunamadı";
         }
     }
 

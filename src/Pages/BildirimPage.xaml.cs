@@ -430,10 +430,10 @@ public partial class BildirimPage : ContentPage
                 {
                     var turIndex = line1.IndexOf("TUR");
                     var afterTur = line1.Substring(turIndex + 3);
-                    var dolarIndex = afterTur.IndexOf('<');
-                    if (dolarIndex != -1)
+                    var fillerIndex = afterTur.IndexOf('<');
+                    if (fillerIndex != -1)
                     {
-                        var tcPart = afterTur.Substring(dolarIndex + 1).Replace("<", "").Trim();
+                        var tcPart = afterTur.Substring(fillerIndex + 1).Replace("<", "").Trim();
                         if (tcPart.Length >= 11)
                         {
                             var cand = new string(tcPart.Take(11).ToArray());
@@ -471,10 +471,10 @@ public partial class BildirimPage : ContentPage
                     var dob = line2.Substring(0, 6);
                     if (dob.All(char.IsDigit))
                     {
-                        var yy1 = int.Parse(dob.Substring(0, 2));
+                        var yy = int.Parse(dob.Substring(0, 2));
                         var mm = int.Parse(dob.Substring(2, 2));
                         var dd = int.Parse(dob.Substring(4, 2));
-                        var fullYear = (yy1 < 50) ? (2000 + yy1) : (1900 + yy1);
+                        var fullYear = (yy < 50) ? (2000 + yy) : (1900 + yy);
 
                         if (mm >= 1 && mm <= 12 && dd >= 1 && dd <= 31)
                         {

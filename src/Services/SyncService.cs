@@ -34,23 +34,23 @@ public class SyncService
         statusFilter = (statusFilter ?? string.Empty).Trim();
         if (!string.IsNullOrWhiteSpace(statusFilter))
         {
-            var normalizedStatusInt = statusFilter;
+            var statusCode = statusFilter;
             if (!int.TryParse(statusFilter, out _))
             {
                 if (string.Equals(statusFilter, "Bekliyor", StringComparison.OrdinalIgnoreCase))
-                    normalizedStatusInt = "0";
+                    statusCode = "0";
                 else if (string.Equals(statusFilter, "Sunucuda", StringComparison.OrdinalIgnoreCase))
-                    normalizedStatusInt = "1";
+                    statusCode = "1";
                 else if (string.Equals(statusFilter, "Tamamlandi", StringComparison.OrdinalIgnoreCase)
                       || string.Equals(statusFilter, "Tamamlandı", StringComparison.OrdinalIgnoreCase))
-                    normalizedStatusInt = "2";
+                    statusCode = "2";
                 else if (string.Equals(statusFilter, "Hata", StringComparison.OrdinalIgnoreCase))
-                    normalizedStatusInt = "3";
+                    statusCode = "3";
             }
 
             query = query.Where(x =>
                 x.SyncStatus != null &&
-                (x.SyncStatus == statusFilter || x.SyncStatus == normalizedStatusInt));
+                (x.SyncStatus == statusFilter || x.SyncStatus == statusCode));
         }
 
         filter = (filter ?? string.Empty).Trim();
