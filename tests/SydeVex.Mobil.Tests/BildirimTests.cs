@@ -37,7 +37,7 @@ public class BildirimTests
     }
 
     [Fact]
-    public void J8_NewBildirim_OnlineIsRefusedByTheLicence_OfflineWaits()
+    public void NewBildirim_OnlineIsRefusedByTheLicence_OfflineWaits()
     {
         using var host = OpenFilledForm();
         var screen = host.Screen();
@@ -65,7 +65,7 @@ public class BildirimTests
     }
 
     [Fact]
-    public void J9_CounterParty_KnownTcFills_UnknownTcOffersRegistration()
+    public void CounterParty_KnownTcFills_UnknownTcOffersRegistration()
     {
         using var host = TestApp.StartLoggedIn();
         host.Do("tap Yeni Bildirim");
@@ -91,7 +91,7 @@ public class BildirimTests
     }
 
     [Fact]
-    public void J10_TcScan_ReadsTheCardWithOcr()
+    public void TcScan_ReadsTheCardWithOcr()
     {
         using var host = TestApp.StartLoggedIn();
         host.Do("tap Yeni Bildirim");
@@ -120,7 +120,7 @@ public class BildirimTests
     }
 
     [Fact]
-    public void J11_PendingBildirim_IsSentWhenTheConnectionReturns()
+    public void PendingBildirim_IsSentWhenTheConnectionReturns()
     {
         using var host = OpenFilledForm(online: false);
         host.Do("tap SendButton");

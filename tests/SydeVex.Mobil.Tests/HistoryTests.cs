@@ -32,7 +32,7 @@ public class HistoryTests
     static int Cards(string screen) => screen.Split('\n').Count(l => l.Contains("Label: Domates") || l.Contains("Label: Biber") || l.Contains("Label: Elma"));
 
     [Fact]
-    public void J12_History_Pages_Filter_Chips_Refresh_Detail_DeleteErrors()
+    public void History_Pages_Filter_Chips_Refresh_Detail_DeleteErrors()
     {
         using var host = TestApp.StartLoggedIn();
         Seed(host);

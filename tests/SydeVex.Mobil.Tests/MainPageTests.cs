@@ -13,7 +13,7 @@ public class MainPageTests
     }
 
     [Fact]
-    public void J5_MainPage_StartupSync_Welcome_Licence_Recent_Navigation()
+    public void MainPage_StartupSync_Welcome_Licence_Recent_Navigation()
     {
         List<SyncMeta> before;
         using (var host = TestApp.Start())

@@ -6,7 +6,7 @@ namespace SydeVex.Mobil.Tests;
 public class SessionTests
 {
     [Fact]
-    public void J2_OnlineLogin_ShowsTheServersMessage_ThenOpensMainPage()
+    public void OnlineLogin_ShowsTheServersMessage_ThenOpensMainPage()
     {
         using var host = TestApp.Start();
         host.Do($"type EmailEntry {TestApp.User}");
@@ -20,7 +20,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J3_OfflineLogin_UsesTheSyncedUsers()
+    public void OfflineLogin_UsesTheSyncedUsers()
     {
         using (var first = TestApp.StartLoggedIn())
         {
@@ -53,7 +53,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J4_Restart_ResumesAValidSession_AndDropsAnExpiredOne()
+    public void Restart_ResumesAValidSession_AndDropsAnExpiredOne()
     {
         using (TestApp.StartLoggedIn()) { }
         using (var resumed = TestApp.Start(keepData: true))
@@ -68,7 +68,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J14_Dialogs_OkCancelBack_AndTheGlobalErrorDialog()
+    public void Dialogs_OkCancelBack_AndTheGlobalErrorDialog()
     {
         using var host = TestApp.StartLoggedIn();
         host.Do("tab Ayarlar");
@@ -106,7 +106,7 @@ public class SessionTests
     static void LeaveUnobservedFault() => ((IAsyncResult)Task.Run(() => throw new InvalidOperationException("kayıp görev"))).AsyncWaitHandle.WaitOne();
 
     [Fact]
-    public void J15_Tabs_SwitchBetweenTheMainPages()
+    public void Tabs_SwitchBetweenTheMainPages()
     {
         using var host = TestApp.StartLoggedIn();
         Assert.StartsWith("=== SyncPage (//SyncPage)", host.Do("tab Senkronizasyon"));

@@ -6,7 +6,7 @@ namespace SydeVex.Mobil.Tests;
 public class StartTests
 {
     [Fact]
-    public void J1_Start_CreatesDatabase_ShowsLogin_AndChecksTheFields()
+    public void Start_CreatesDatabase_ShowsLogin_AndChecksTheFields()
     {
         using var host = TestApp.Start();
 

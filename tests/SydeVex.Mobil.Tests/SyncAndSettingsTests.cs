@@ -5,7 +5,7 @@ namespace SydeVex.Mobil.Tests;
 public class SyncAndSettingsTests
 {
     [Fact]
-    public void J6_FullSync_FillsSqlite_AndAFailingServerShowsTheError()
+    public void FullSync_FillsSqlite_AndAFailingServerShowsTheError()
     {
         using var host = TestApp.StartLoggedIn();
         host.Do("tab Senkronizasyon");
@@ -24,7 +24,7 @@ public class SyncAndSettingsTests
     }
 
     [Fact]
-    public void J7_FirmSync_FillsTheFirmsData()
+    public void FirmSync_FillsTheFirmsData()
     {
         using var host = TestApp.StartLoggedIn();
         host.Do("tab Senkronizasyon");
@@ -37,7 +37,7 @@ public class SyncAndSettingsTests
     }
 
     [Fact]
-    public void J13_Settings_Profile_Licence_DarkMode_Support_Logout()
+    public void Settings_Profile_Licence_DarkMode_Support_Logout()
     {
         using var host = TestApp.StartLoggedIn();
         var screen = host.Do("tab Ayarlar");
