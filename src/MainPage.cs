@@ -395,14 +395,12 @@ public partial class MainPage : ContentPage
         };
         Grid.SetRowSpan(WelcomeOverlay, 2);
 
-        var root = new Grid
+        Content = new Grid
         {
             BackgroundColor = primary,
             RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) },
             Children = { header, body, BlockingOverlay, WelcomeOverlay }
         };
-
-        Content = root;
     }
 
     private static object? FindResource(string key)

@@ -48,8 +48,7 @@ public partial class BildirimDetayPopup : ContentPage
         foreach (var (label, value, icon) in rows)
         {
             if (string.IsNullOrWhiteSpace(value) || value == "-") continue;
-            var rowView = CreateDetailRow(label, value, icon);
-            DetailsStack.Children.Add(rowView);
+            DetailsStack.Children.Add(CreateDetailRow(label, value, icon));
         }
 
         // Error section

@@ -158,7 +158,7 @@ public partial class BildirimPage : ContentPage
                 gidecekIsyeriId = (int)(idProp.GetValue(selectedGidecekIsyeri) ?? 0);
         }
 
-        var bildirim = new BildirimIslemKaydiLocal
+        return new BildirimIslemKaydiLocal
         {
             UniqueId = Guid.NewGuid().ToString(),
             KullaniciId = _kullaniciId ?? 0,
@@ -209,8 +209,6 @@ public partial class BildirimPage : ContentPage
             IkinciKisiSifat = ikinciKisiSifat.Id,
             IkinciKisiYurtDisiMi = IkinciKisiYurtDisiSwitch.IsToggled
         };
-
-        return bildirim;
     }
 
 

@@ -188,10 +188,9 @@ public partial class BildirimPage : ContentPage
     {
         if (GidecekIsletmeTuruPicker.SelectedItem is IsletmeTuru selectedTur)
         {
-            var turId = selectedTur.Id;
             var isyerleri = new List<object>();
 
-            if (turId == 1 || selectedTur.IsletmeTuruAdi.Contains("Depo", StringComparison.OrdinalIgnoreCase))
+            if (selectedTur.Id == 1 || selectedTur.IsletmeTuruAdi.Contains("Depo", StringComparison.OrdinalIgnoreCase))
             {
                 _selectedIsletmeTuruType = "Depo";
                 isyerleri.AddRange(_depolar.Select(d => new { Id = d.Id, Adi = d.DepoAdi }));

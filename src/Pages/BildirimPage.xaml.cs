@@ -110,8 +110,7 @@ public partial class BildirimPage : ContentPage
 
             if (!string.IsNullOrWhiteSpace(barcodeResult))
             {
-                var tcMatch = ExtractValidTckn(barcodeResult);
-                return tcMatch;
+                return ExtractValidTckn(barcodeResult);
             }
 
             return null;
@@ -195,10 +194,9 @@ public partial class BildirimPage : ContentPage
             await EnsureOcrInitializedAsync();
 
             ShowLoading("TC Kimlik Kartı Okunuyor...");
-            string? tc = null;
             byte[]? imageData = null;
 
-            tc = await TryReadBarcodeAsync(photo);
+            string? tc = await TryReadBarcodeAsync(photo);
 
             if (string.IsNullOrEmpty(tc))
             {

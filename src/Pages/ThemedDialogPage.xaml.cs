@@ -17,8 +17,7 @@ public partial class ThemedDialogPage
         _tcs = tcs;
         _hasCancel = !string.IsNullOrWhiteSpace(cancelText);
 
-        var vm = new ThemedDialogVm(title, message, okText, cancelText, kind);
-        BindingContext = vm;
+        BindingContext = new ThemedDialogVm(title, message, okText, cancelText, kind);
 
         // Logo varsa onu göster, yoksa icon göster
         if (!string.IsNullOrWhiteSpace(logoPath))
