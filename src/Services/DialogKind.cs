@@ -1,6 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-
-#pragma warning disable CS8618
 namespace SydeVex.Mobil.Services
 {
     public enum DialogKind
@@ -12,4 +9,3 @@ namespace SydeVex.Mobil.Services
         Confirm
     }
 }
-#pragma warning restore CS8618
