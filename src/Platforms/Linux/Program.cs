@@ -1,6 +1,6 @@
 namespace SydeVex.Mobil;
 
-// The start on this machine: as MainApplication does on Android, hand the app to the host.
+// The Linux head: as MainApplication does on Android, hand the app to the console host.
 public static class Program
 {
     public static void Main() => ConsoleHost.Run(MauiProgram.CreateMauiApp);
